@@ -11,10 +11,19 @@ namespace EdgeDetection
         {
             InitializeComponent();
 
-            // The placeholder is read from a fixed absolute path, so startup depends on that file
-            // existing on this drive.
-            StaticData.BImage = DrawingUtil.GetBytesFromFile("D:\\_work\\EdgeDetection\\EdgeDetection\\Images\\Image_PlaceHolder.png");
+            // The placeholder is read from the Images folder beside the program, where the build
+            // copies it.
+            StaticData.BImage = DrawingUtil.GetBytesFromFile(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Images", "Image_PlaceHolder.png"));
             imgDocument.ImageSource = DrawingUtil.GetImageSource( StaticData.BImage);
+            imgDocument.ButtonEnableEvent += imgDocument_ButtonEnableEvent;
+        }
+
+        /// <summary>
+        /// Raised when a correction is cancelled: the image may be replaced again.
+        /// </summary>
+        private void imgDocument_ButtonEnableEvent()
+        {
+            btnLoad.IsEnabled = true;
         }
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
@@ -37,6 +46,8 @@ namespace EdgeDetection
         {
             // Cancel old selection
             this.imgDocument.CancelSelectRegion();
+            // The polygon belongs to the image it is drawn on, so Load waits until it is cancelled.
+            this.btnLoad.IsEnabled = false;
           
             // The mode is set before BeginCorrectRegion so the canvas is already in Correction
             // when the region starts.

@@ -236,6 +236,8 @@ namespace EdgeDetection.Controls
                     // matches the final drag extent rather than the last move event.
                     System.Drawing.Rectangle rect = GetSelectedRegion(e);
                     croppedRegion = GetRealSelection(rect, ImageSource);
+                    if (selectionCallback != null)
+                        selectionCallback(croppedRegion.X, croppedRegion.Y, croppedRegion.Width, croppedRegion.Height);
 
                     break;
             }

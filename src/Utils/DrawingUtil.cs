@@ -180,7 +180,8 @@ namespace EdgeDetection.Utils
             {
                 // Any decode failure stops here when a debugger is attached, and the method then
                 // returns null.
-                System.Diagnostics.Debugger.Break();
+                if (System.Diagnostics.Debugger.IsAttached)
+                    System.Diagnostics.Debugger.Break();
                 return null;
             }
         }
