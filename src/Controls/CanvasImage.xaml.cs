@@ -567,7 +567,7 @@ namespace EdgeDetection.Controls
             OperatingSystem theOS = Environment.OSVersion;
             // Version 6.2 and later also gets touch handlers, in addition to the mouse handlers
             // used on every version.
-            if (theOS.Version.Major == 6 && theOS.Version.Minor >= 2)
+            if (theOS.Version >= new Version(6, 2))
             {
                 AddEllipseTouchEvents();
                 AddEllipseMouseEvents();
@@ -795,7 +795,7 @@ namespace EdgeDetection.Controls
         private void btnCancelCrop_Click(object sender, RoutedEventArgs e)
         {
             imgCurrentInvoice.MouseMove -= Selection_MouseMove;
-            imgCurrentInvoice.MouseMove -= Correction_MouseMove;
+            canvasSurface.MouseMove -= Correction_MouseMove;
             CanvasMode = CanvasMode.Scrolling;
             selectionCallback = null;
             canvasSurface.Children.Remove(selectedRegion);

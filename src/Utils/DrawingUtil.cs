@@ -24,12 +24,10 @@ namespace EdgeDetection.Utils
         public static Bitmap GetBitmap(byte[] bytes)
         {
             Bitmap bmp = null;
-            using (MemoryStream ms = new MemoryStream(bytes))
-            {
-                // The Bitmap is built while the stream is still open, before the using block
-                // disposes of it.
-                bmp = new Bitmap(ms);
-            }
+            // GDI+ reads from the stream for the whole life of the Bitmap, so the stream is left
+            // open; it holds only the managed byte array.
+            MemoryStream ms = new MemoryStream(bytes);
+            bmp = new Bitmap(ms);
 
             return bmp;
         }
@@ -107,8 +105,8 @@ namespace EdgeDetection.Utils
             System.Drawing.Graphics imgGraphics = null;
             try
             {
-                // The inner bitmap built here is never disposed of.
-                bitPiece = new Bitmap(new Bitmap(region.Width, region.Height, originalImage.PixelFormat));
+                using (Bitmap blank = new Bitmap(region.Width, region.Height, originalImage.PixelFormat))
+                    bitPiece = new Bitmap(blank);
                 imgGraphics = Graphics.FromImage(bitPiece);
 
                 imgGraphics.DrawImage
@@ -194,8 +192,8 @@ namespace EdgeDetection.Utils
             // 24bpp canvas and then thresholded back to bitonal.
             if (image.PixelFormat == PixelFormat.Format1bppIndexed)
             {
-                resizedImage = new Bitmap(width, height, PixelFormat.Format1bppIndexed);
-                resizedImage = ConvertToRGB(resizedImage);
+                using (Bitmap bitonal = new Bitmap(width, height, PixelFormat.Format1bppIndexed))
+                    resizedImage = ConvertToRGB(bitonal);
             }
             else
                 resizedImage = new Bitmap(width, height, PixelFormat.Format24bppRgb);
@@ -209,7 +207,8 @@ namespace EdgeDetection.Utils
             }
 
             if (image.PixelFormat == PixelFormat.Format1bppIndexed)
-                resizedImage = ConvertToBitonal(resizedImage);
+                using (Bitmap rgb = resizedImage)
+                    resizedImage = ConvertToBitonal(rgb);
 
             return resizedImage;
         }
@@ -217,8 +216,13 @@ namespace EdgeDetection.Utils
         public static Bitmap ResizeImagePoorQuality(Image image, int width, int height)
         {
             Bitmap resizedImage = null;
+            // As in ResizeImage, a 1bpp image is drawn onto a 24bpp canvas and then thresholded
+            // back to bitonal.
             if (image.PixelFormat == PixelFormat.Format1bppIndexed)
-                resizedImage = new Bitmap(width, height, PixelFormat.Format1bppIndexed);
+            {
+                using (Bitmap bitonal = new Bitmap(width, height, PixelFormat.Format1bppIndexed))
+                    resizedImage = ConvertToRGB(bitonal);
+            }
             else
                 resizedImage = new Bitmap(width, height, PixelFormat.Format24bppRgb);
 
@@ -229,6 +233,10 @@ namespace EdgeDetection.Utils
                 gr.SmoothingMode = SmoothingMode.HighSpeed;
                 gr.DrawImage(image, 0, 0, resizedImage.Width, resizedImage.Height);
             }
+
+            if (image.PixelFormat == PixelFormat.Format1bppIndexed)
+                using (Bitmap rgb = resizedImage)
+                    resizedImage = ConvertToBitonal(rgb);
 
             return resizedImage;
         }
@@ -275,11 +283,10 @@ namespace EdgeDetection.Utils
 
         public static Image ByteArrayToImage(byte[] byteArrayIn)
         {
-            using (MemoryStream ms = new MemoryStream(byteArrayIn))
-            {
-                Image returnImage = Image.FromStream(ms);
-                return returnImage;
-            }
+            // The stream stays open for the image's whole life, as GDI+ may read from it later.
+            MemoryStream ms = new MemoryStream(byteArrayIn);
+            Image returnImage = Image.FromStream(ms);
+            return returnImage;
         }
 
         public static byte[] ImageToByteArray(Image imageIn)

@@ -46,12 +46,13 @@ namespace EdgeDetection.Utils
 
         public EdgeDetectionHelper(byte[] byteArrayImage)
         {
+            System.Drawing.Bitmap bitmap = null;
             System.Drawing.Bitmap resized = null;
 
             try
             {
                 //Convert image to bitmap object
-                System.Drawing.Bitmap bitmap = DrawingUtil.GetBitmap(byteArrayImage);
+                bitmap = DrawingUtil.GetBitmap(byteArrayImage);
                 // Scales the image to a height of about 900 pixels and keeps the aspect ratio. For
                 // example, 1200x1600 gives a width of 675, and the height then works out to 900.
                 ResizedWidth = (resizeDimens * bitmap.Width) / bitmap.Height;
@@ -76,6 +77,9 @@ namespace EdgeDetection.Utils
             }
             finally
             {
+                if (bitmap != null)
+                    bitmap.Dispose();
+
                 if (resized != null)
                     resized.Dispose();
             }
@@ -234,9 +238,9 @@ namespace EdgeDetection.Utils
                 int counter5 = 0;
                 while (counter1 < stopIndex)
                 {
-                    // Two points count as adjacent when the sum of their X and Y steps is -1, 0 or
-                    // 1. Opposite steps cancel out.
-                    if (Math.Abs(lstLine[counter1].X - lstLine[counter1 - 1].X + lstLine[counter1].Y - lstLine[counter1 - 1].Y) < 2)
+                    // Two points count as adjacent when neither their X step nor their Y step is
+                    // more than 1.
+                    if (Math.Abs(lstLine[counter1].X - lstLine[counter1 - 1].X) < 2 && Math.Abs(lstLine[counter1].Y - lstLine[counter1 - 1].Y) < 2)
                     {
                         counter4++;
                         if (counter5 == 0)
