@@ -206,12 +206,6 @@ namespace EdgeDetection.Utils
         /// <returns></returns>
         private Tuple<double, double> GetLineEquation(List<System.Drawing.Point> lstLine)
         {
-            System.Windows.Media.Color linecolor = new System.Windows.Media.Color();
-            linecolor.A = 100;
-            linecolor.B = 255;
-            linecolor.R = 0;
-            linecolor.G = 255;
-
             //Line starts from the minimum number of continuous pixels
             var firstPoint = GetMiddlePointForMaxCountinousElems(10, lstLine.Count / 2, lstLine);
             //Line end to the maximum number of continuous pixels
@@ -231,38 +225,38 @@ namespace EdgeDetection.Utils
 
         private System.Drawing.Point GetMiddlePointForMaxCountinousElems(int startIndex, int stopIndex, List<System.Drawing.Point> lstLine)
         {
-            int counter1 = startIndex, counter2 = 0, counter3 = 0;
-            while (counter1 < stopIndex)
+            int index = startIndex, maxRunLength = 0, maxRunStart = 0;
+            while (index < stopIndex)
             {
-                int counter4 = 0;
-                int counter5 = 0;
-                while (counter1 < stopIndex)
+                int runLength = 0;
+                int runStart = 0;
+                while (index < stopIndex)
                 {
                     // Two points count as adjacent when neither their X step nor their Y step is
                     // more than 1.
-                    if (Math.Abs(lstLine[counter1].X - lstLine[counter1 - 1].X) < 2 && Math.Abs(lstLine[counter1].Y - lstLine[counter1 - 1].Y) < 2)
+                    if (Math.Abs(lstLine[index].X - lstLine[index - 1].X) < 2 && Math.Abs(lstLine[index].Y - lstLine[index - 1].Y) < 2)
                     {
-                        counter4++;
-                        if (counter5 == 0)
-                            counter5 = counter1 - 1;
-                        counter1++;
+                        runLength++;
+                        if (runStart == 0)
+                            runStart = index - 1;
+                        index++;
                     }
                     else
                     {
                         break;
                     }
                 }
-                if (counter4 > counter2)
+                if (runLength > maxRunLength)
                 {
-                    counter2 = counter4;
-                    counter3 = counter5;
+                    maxRunLength = runLength;
+                    maxRunStart = runStart;
                 }
-                counter1++;
+                index++;
             }
 
             // Returns the middle element of the longest run. If no run is found, it returns the
             // element at index 0.
-            return lstLine[counter3 + counter2 / 2];
+            return lstLine[maxRunStart + maxRunLength / 2];
         }
 
         /// <summary>
@@ -277,7 +271,7 @@ namespace EdgeDetection.Utils
             // The new bitmap uses the default 32bpp ARGB format. The caller owns it and must
             // dispose of it.
             System.Drawing.Bitmap result = new System.Drawing.Bitmap(nWidth, nHeight);
-            using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage((System.Drawing.Image)result))
+            using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(result))
             {
                 g.DrawImage(b, 0, 0, nWidth, nHeight);
             }
