@@ -334,8 +334,6 @@ namespace EdgeDetection.Controls
 
             System.Drawing.Rectangle selectedRect = new System.Drawing.Rectangle((int)dSelectedX, (int)dSelectedY, (int)dXSize, (int)dYSize);
 
-            Vector vTranslate = VisualTreeHelper.GetOffset(canvasSurface);
-
             GeneralTransform xformToRoot = imgCurrentInvoice.TransformToAncestor(viewer);
             Point screenTopLeft = xformToRoot.Transform(new Point(0, 0));
             Point screenBottomRight = xformToRoot.Transform(new Point(imgCurrentInvoice.ActualWidth, imgCurrentInvoice.ActualHeight));
@@ -535,7 +533,7 @@ namespace EdgeDetection.Controls
 
             // This is half the handle size in canvas units, i.e. its radius. Subtracting it from a
             // corner puts the handle's center on that corner. At Zoom 2 it is 60 / 2 / 2 = 15.
-            double Diameter = (Math.Min(ELLIPSE_WIDTH, ELLIPSE_HEIGHT) / 2) / Zoom;
+            double radius = (Math.Min(ELLIPSE_WIDTH, ELLIPSE_HEIGHT) / 2) / Zoom;
 
             // Clears any earlier polygon and handles so that repeated calls never leave stale
             // overlays on the canvas.
@@ -546,23 +544,23 @@ namespace EdgeDetection.Controls
 
             ellipse1 = CreateNewEllipse(ellipseNumber++);
             canvasSurface.Children.Add(ellipse1);
-            Canvas.SetTop(ellipse1, leftUpperY - Diameter);
-            Canvas.SetLeft(ellipse1, leftUpperX - Diameter);
+            Canvas.SetTop(ellipse1, leftUpperY - radius);
+            Canvas.SetLeft(ellipse1, leftUpperX - radius);
 
             ellipse2 = CreateNewEllipse(ellipseNumber++);
             canvasSurface.Children.Add(ellipse2);
-            Canvas.SetTop(ellipse2, rightUpperY - Diameter);
-            Canvas.SetLeft(ellipse2, rightUpperX - Diameter);
+            Canvas.SetTop(ellipse2, rightUpperY - radius);
+            Canvas.SetLeft(ellipse2, rightUpperX - radius);
 
             ellipse3 = CreateNewEllipse(ellipseNumber++);
             canvasSurface.Children.Add(ellipse3);
-            Canvas.SetTop(ellipse3, rightLowerY - Diameter);
-            Canvas.SetLeft(ellipse3, rightLowerX - Diameter);
+            Canvas.SetTop(ellipse3, rightLowerY - radius);
+            Canvas.SetLeft(ellipse3, rightLowerX - radius);
 
             ellipse4 = CreateNewEllipse(ellipseNumber++);
             canvasSurface.Children.Add(ellipse4);
-            Canvas.SetTop(ellipse4, leftLowerY - Diameter);
-            Canvas.SetLeft(ellipse4, leftLowerX - Diameter);
+            Canvas.SetTop(ellipse4, leftLowerY - radius);
+            Canvas.SetLeft(ellipse4, leftLowerX - radius);
 
             OperatingSystem theOS = Environment.OSVersion;
             // Version 6.2 and later also gets touch handlers, in addition to the mouse handlers
@@ -896,8 +894,7 @@ namespace EdgeDetection.Controls
             {
                 
                 if (imgCurrentInvoice.Source != null)
-                    if (imgCurrentInvoice.Source != null)
-                        return ((BitmapImage)imgCurrentInvoice.Source).Height;
+                    return ((BitmapImage)imgCurrentInvoice.Source).Height;
                 return 0;
             }
         }
