@@ -246,9 +246,6 @@ namespace EdgeDetection.Utils
             if (!File.Exists(filePath))
                 throw new ArgumentException(string.Format("The file {0} does not exist", filePath));
 
-            FileInfo fileInfo = new FileInfo(filePath);
-            string fullName = fileInfo.FullName;
-
             //We open a file stream to sequentially read the file. ReadAllBytes has memory leaks
             using (FileStream stream = File.OpenRead(filePath))
             {
