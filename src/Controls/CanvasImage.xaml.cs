@@ -489,11 +489,7 @@ namespace EdgeDetection.Controls
             double leftLowerX;
             double leftLowerY;
 
-            Stopwatch stopwatch = new Stopwatch();
-            stopwatch.Start();
             EdgeDetectionHelper ed = new EdgeDetectionHelper(StaticData.BImage);
-            stopwatch.Stop();
-            long millisecondsPassed = stopwatch.ElapsedMilliseconds;
 
             if (ed.IsCompleted)
             {
